@@ -98,7 +98,7 @@ namespace TortaVel
             instance = this;
             ModConfig.Initialize(Config);
             // Without the bundle nothing else can be set up, so the method returns before PatchAll
-            // and no game hooks are installed. OnDestroy still calls UnpatchSelf, which is
+            // and no game hooks are installed. OnDestroy still unpatches this plugin's id, which is
             // harmless when nothing was patched.
             if (!LoadAllAssetBundles()) { Debug.LogError("[TortaVel] Asset bundle initialization failed. Harmony patches will not be installed."); return; }
             // The processor keeps its own references. They are assigned after loading because
@@ -124,7 +124,7 @@ namespace TortaVel
             earlyShaderMaterialFixDone = false;
             finalizedVisualScene = null;
             ShipStatService.Reset();
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
         }
 
         public static bool LoadAllAssetBundles()

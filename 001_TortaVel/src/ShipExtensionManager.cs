@@ -564,6 +564,26 @@ public sealed class ShipExtensionManager : MonoBehaviour
 		return GetBool(ShipExtension.ShipExtensionType.Oars);
 	}
 
+	// Oar tuning of the older 1.6.7 code, kept here as factors on the ship's base values. Its ApplyOars
+	// set the rudder speed to 2.3 on Knarr and Snekke and 1.1 on the other ships (read here as factors on
+	// a rudder speed of 1); its paddle force was 0.5 for one rower plus 0.25 per further seated rower, and
+	// 1.8.4 counts no rowers, so one further rower is taken: 0.75 / 0.5 = 1.5.
+	private const float OarRudderMultiplierLight = 2.3f, OarRudderMultiplier = 1.1f, OarPaddleMultiplier = 1.5f;
+
+	// Only the owner's simulation is authoritative (as in AnchorSwitch).
+	public bool IsRuntimePhysicsAuthority()
+	{
+		return IsNetworkReady() && m_nview.IsOwner();
+	}
+
+	public bool TryGetOarRuntimeMultipliers(out float rudderMultiplier, out float paddleMultiplier)
+	{
+		bool active = isOarActive();
+		rudderMultiplier = !active ? 1f : m_type == ShipExtension.ShipType.Knarr || m_type == ShipExtension.ShipType.Snekke ? OarRudderMultiplierLight : OarRudderMultiplier;
+		paddleMultiplier = active ? OarPaddleMultiplier : 1f;
+		return active;
+	}
+
 	private bool IsLocalExtensionStateSatisfied(ShipExtension.ShipExtensionType type)
 	{
 		switch (type)

@@ -204,6 +204,7 @@ public sealed class ShipProcessor
         setupShieldPainter(manager.shields, ship, shieldStyles);
         setupNamePlate(manager.nameplate, ship);
         setupAnchor(manager.anchor, privateArea, ship, resetBaseState);
+        setupLamp(manager.lights, privateArea, ship.GetComponent<ZNetView>());
     }
 
     public void setupShieldPainter(GameObject shieldSet, Ship ship, int stylesAmount = 3)
