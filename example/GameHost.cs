@@ -50,12 +50,16 @@ namespace TortaVel.Example
             return plugins;
         }
 
-        /// <summary>The title screen, then the world: ZNetScene, ObjectDB and AudioMan.</summary>
-        public static List<GameObject> StartGame()
+        /// <summary>The title screen, then the world: ZNet, ZNetScene (with the game's prefabs and any more given), ObjectDB and AudioMan.</summary>
+        public static List<GameObject> StartGame(params GameObject[] moreGamePrefabs)
         {
+            // The game ships MagicaCloth2; its assembly is loaded before any scene, as in the game.
+            Assembly.Load("MagicaCloth2");
             new GameObject("FejdStartup").AddComponent<FejdStartup>();
             StandIn.Advance(0f);
             List<GameObject> prefabs = CreateGamePrefabs();
+            prefabs.AddRange(moreGamePrefabs);
+            Wake<ZNet>("_ZNet", net => { });
             Wake<ZNetScene>("_NetScene", scene => scene.m_prefabs = new List<GameObject>(prefabs));
             Wake<ObjectDB>("_ObjectDB", db => db.m_items = prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList());
             Wake<AudioMan>("_AudioMan", audio => { });

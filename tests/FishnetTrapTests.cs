@@ -150,7 +150,6 @@ namespace TortaVel.Tests
             Child(prefab, "piece_chest").AddComponent<Container>();
             Child(prefab, "add_ore").AddComponent<Switch>();
             Child(prefab, "GuidePoint").AddComponent<GuidePoint>();
-            new GameObject("_ZNet").AddComponent<ZNet>();
             StartGame();
             User = SpawnPlayer();
             return prefab;

@@ -37,7 +37,7 @@ namespace TortaVel.Tests
         }
 
         /// <summary>Wakes the title screen, ZNetScene, ObjectDB and AudioMan around the loaded plugin.</summary>
-        protected void StartGame() => GamePrefabs = GameHost.StartGame();
+        protected void StartGame(params GameObject[] moreGamePrefabs) => GamePrefabs = GameHost.StartGame(moreGamePrefabs);
 
         protected static GameObject Prefab(string name) => ZNetScene.instance.m_prefabs.Find(p => p != null && p.name == name);
 

@@ -259,7 +259,7 @@ namespace TortaVel.Tests
             renderer.sharedMesh = new Mesh { vertices = new[] { new Vector3(0f, 0f, 0f), new Vector3(0f, -1f, 0f) } };
             Cloth cloth = clothObject.AddComponent<Cloth>();
             cloth.coefficients = new[] { new ClothSkinningCoefficient { maxDistance = 0f }, new ClothSkinningCoefficient { maxDistance = float.PositiveInfinity } };
-            if (gameHasReference) StartGameWith(GameCape()); else StartGame();
+            if (gameHasReference) StartGame(GameCape()); else StartGame();
 
             MagicaCloth magica = clothObject.GetComponent<MagicaCloth>();
             if (!gameHasReference)
@@ -315,18 +315,6 @@ namespace TortaVel.Tests
         }
 
         /// <summary>As StartGame, with more of the game's own prefabs in the scene and ObjectDB.</summary>
-        private void StartGameWith(params GameObject[] gamePrefabs)
-        {
-            new GameObject("FejdStartup").AddComponent<FejdStartup>();
-            StandIn.Advance(0f);
-            GamePrefabs = GameHost.CreateGamePrefabs();
-            GamePrefabs.AddRange(gamePrefabs);
-            GameHost.Wake<ZNetScene>("_NetScene", scene => scene.m_prefabs = new List<GameObject>(GamePrefabs));
-            GameHost.Wake<ObjectDB>("_ObjectDB", db => db.m_items = GamePrefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList());
-            GameHost.Wake<AudioMan>("_AudioMan", audio => { });
-            StandIn.Advance(0f);
-        }
-
         private static Action<AssetBundle> fillBundle;
 
         private static void FillBundle(AssetBundle __result)
