@@ -16,7 +16,7 @@ Console.WriteLine();
 foreach (BaseUnityPlugin plugin in plugins) Console.WriteLine("Plugin " + plugin.GetType().FullName + ", config file " + plugin.Config.ConfigFilePath);
 Console.WriteLine("Prefabs added: " + string.Join(", ", ZNetScene.instance.m_prefabs.Select(p => p.name).Where(n => !gamePrefabs.Contains(n))));
 PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-Console.WriteLine("Hammer pieces: " + string.Join(", ", hammer.m_pieces.Select(p => p.name)));
+Console.WriteLine("Hammer pieces added: " + string.Join(", ", hammer.m_pieces.Select(p => p.name).Where(n => !gamePrefabs.Contains(n))));
 Console.WriteLine("Recipes: " + ObjectDB.instance.m_recipes.Count);
 foreach (Recipe recipe in ObjectDB.instance.m_recipes)
     Console.WriteLine("  " + recipe.name + " at " + (recipe.m_craftingStation != null ? recipe.m_craftingStation.name : "-") + ": " + Cost(recipe.m_resources));

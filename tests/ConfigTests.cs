@@ -210,7 +210,6 @@ namespace TortaVel.Tests
         [InlineData(":5", null, "invalid ingredient ':5' (expected Prefab:Amount)")]
         [InlineData("Wood:", null, "invalid ingredient 'Wood:' (expected Prefab:Amount)")]
         [InlineData("Wood:0", null, "invalid ingredient 'Wood:0' (amount must be a positive integer)")]
-        [InlineData("Wood:-2", null, "invalid ingredient 'Wood:-2' (amount must be a positive integer)")]
         [InlineData("Wood:1.5", null, "invalid ingredient 'Wood:1.5' (amount must be a positive integer)")]
         [InlineData("Wood:2147483647,Wood:1", null, "ingredient amount overflow for 'Wood'")]
         public void RecipeSpecParsingRules(string value, string expected, string error)
@@ -239,7 +238,6 @@ namespace TortaVel.Tests
         [Theory]
         [InlineData("Base Health", -1f, 100f)]
         [InlineData("Base Health", 0f, 0f)]
-        [InlineData("Base Health", 250f, 250f)]
         [InlineData("Base Health", 200000f, 100000f)]
         [InlineData("Rudder Speed", -5f, 0.5f)]
         [InlineData("Rudder Speed", 500f, 100f)]

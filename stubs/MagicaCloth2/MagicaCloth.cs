@@ -7,9 +7,9 @@ using UnityEngine;
 
 namespace MagicaCloth2
 {
-    public enum ClothType { BoneCloth, MeshCloth, BoneSpring }
+    public enum ClothType { BoneCloth, MeshCloth }
 
-    public enum PaintMode { Manual, Texture_Fixed_Move, Texture_Fixed_Move_Limit }
+    public enum PaintMode { Manual }
 
     /// <summary>A cloth component; its settings live in SerializeData and GetSerializeData2().</summary>
     public class MagicaCloth : MonoBehaviour
@@ -88,7 +88,6 @@ namespace MagicaCloth2
     [Serializable]
     public struct VertexAttribute
     {
-        public static readonly VertexAttribute Invalid = new VertexAttribute(0);
         public static readonly VertexAttribute Fixed = new VertexAttribute(1);
         public static readonly VertexAttribute Move = new VertexAttribute(2);
 
@@ -99,8 +98,6 @@ namespace MagicaCloth2
             Value = value;
         }
 
-        public bool IsFixed() => Value == 1;
-        public bool IsMove() => Value == 2;
         public override string ToString() => Value == 1 ? "Fixed" : Value == 2 ? "Move" : "Invalid";
     }
 

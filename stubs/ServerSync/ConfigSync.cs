@@ -14,13 +14,11 @@ namespace ServerSync
         public string MinimumRequiredVersion { get; set; }
         public bool ModRequired { get; set; }
 
-        private readonly string name;
         private readonly Dictionary<ConfigEntryBase, OwnConfigEntryBase> configs = new Dictionary<ConfigEntryBase, OwnConfigEntryBase>();
         private OwnConfigEntryBase lockedConfig;
 
         public ConfigSync(string name)
         {
-            this.name = name;
         }
 
         /// <summary>

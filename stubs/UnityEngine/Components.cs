@@ -1,7 +1,6 @@
 // Plain stand-in of Unity's UnityEngine for building and running TortaVel here, not Unity's code.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -34,7 +33,6 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) { StandIn.AddInvoke(this, methodName, time, 0f, false); }
         public void InvokeRepeating(string methodName, float time, float repeatRate) { StandIn.AddInvoke(this, methodName, time, repeatRate, true); }
-        public void CancelInvoke() { StandIn.CancelInvokes(this, null); }
         public void CancelInvoke(string methodName) { StandIn.CancelInvokes(this, methodName); }
 
         /// <summary>Runs the routine's first segment at once; the rest is resumed by StandIn.Advance.</summary>
@@ -50,7 +48,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { StandIn.StopCoroutines(this); }
     }
 
     public class ScriptableObject : Object
@@ -91,16 +88,9 @@ namespace UnityEngine
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0,
         FreezePositionX = 2,
-        FreezePositionY = 4,
         FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
+        FreezeRotationZ = 64
     }
 
     public class Rigidbody : Component
@@ -111,15 +101,6 @@ namespace UnityEngine
         public bool automaticCenterOfMass { get; set; } = true;
         public bool automaticInertiaTensor { get; set; } = true;
         public bool useGravity { get; set; } = true;
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        /// <summary>Adds force / mass * fixed step to linearVelocity.</summary>
-        public void AddForce(Vector3 force) { linearVelocity += force * (Time.fixedDeltaTime / mass); }
     }
 
     public class Collider : Component
@@ -138,13 +119,8 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        [NonSerialized] private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
-        [NonSerialized] private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-
-        public void SetBool(string name, bool value) { bools[name] = value; }
-        public bool GetBool(string name) { return bools.TryGetValue(name, out bool v) && v; }
-        public void SetFloat(string name, float value) { floats[name] = value; }
-        public float GetFloat(string name) { return floats.TryGetValue(name, out float v) ? v : 0f; }
+        public void SetBool(string name, bool value) { }
+        public void SetFloat(string name, float value) { }
     }
 
     public struct ClothSkinningCoefficient

@@ -12,10 +12,6 @@ namespace UnityEngine
         internal bool activeSelfFlag = true;
         internal bool assetFlag;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             m_name = name;
@@ -25,7 +21,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfFlag;
 
         public bool activeInHierarchy
@@ -87,14 +82,6 @@ namespace UnityEngine
             foreach (Component c in components)
                 if (type.IsInstanceOfType(c)) return c;
             return null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            List<T> result = new List<T>();
-            foreach (Component c in components)
-                if (c is T t) result.Add(t);
-            return result.ToArray();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -161,12 +148,9 @@ namespace UnityEngine
         internal override void SetName(string value) { if (go is null) m_name = value; else go.m_name = value; }
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return go.GetComponent(type); }
-        public T[] GetComponents<T>() { return go.GetComponents<T>(); }
         public T GetComponentInParent<T>(bool includeInactive = false) { return go.GetComponentInParent<T>(includeInactive); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return go.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return go.GetComponentsInChildren<T>(includeInactive); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return go.GetComponentsInChildren(type, includeInactive); }
     }
 
     public class Transform : Component, IEnumerable
@@ -194,8 +178,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Transform parent
         {
@@ -233,8 +215,6 @@ namespace UnityEngine
         }
 
         private static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
-
-        public void SetParent(Transform parent) { SetParent(parent, true); }
 
         /// <summary>worldPositionStays keeps the world position and rotation; the local scale is left as is.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)

@@ -18,7 +18,6 @@ namespace UnityEngine
     public class Time
     {
         public static float time => (float)StandIn.Now;
-        public static float deltaTime => StandIn.deltaTime;
         public static float fixedDeltaTime => StandIn.deltaTime;
     }
 
@@ -37,17 +36,13 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class TooltipAttribute : Attribute
     {
-        public readonly string tooltip;
-
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+        public TooltipAttribute(string tooltip) { }
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class HeaderAttribute : Attribute
     {
-        public readonly string header;
-
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 }
 

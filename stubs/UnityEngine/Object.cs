@@ -62,11 +62,6 @@ namespace UnityEngine
             return (T)Cloner.Clone(original, null, false, false, default, default);
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, false, false, default, default);
-        }
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             return (T)Cloner.Clone(original, parent, worldPositionStays, false, default, default);

@@ -12,8 +12,7 @@ namespace UnityEngine.Rendering
         Vector,
         Float,
         Range,
-        Texture,
-        Int
+        Texture
     }
 }
 
@@ -22,11 +21,6 @@ namespace UnityEngine
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        AnyEmissive = 3,
-        EmissiveIsBlack = 4
     }
 
     public class Texture : Object
@@ -202,20 +196,6 @@ namespace UnityEngine
                 instanced = true;
             }
         }
-
-        public Material material
-        {
-            get
-            {
-                Material[] all = materials;
-                return all.Length > 0 ? all[0] : null;
-            }
-            set
-            {
-                if (m_materials.Length == 0) m_materials = new Material[1];
-                m_materials[0] = value;
-            }
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -291,14 +271,6 @@ namespace UnityEngine
             }
             loaded[key] = asset;
             return (T)asset;
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-                foreach (Object o in loaded.Values) DestroyImmediate(o);
-            loaded.Clear();
-            StandIn.DestroyObject(this);
         }
     }
 }

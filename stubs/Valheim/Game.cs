@@ -60,9 +60,8 @@ public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
 
-    /// <summary>The open request: who gets the text, the dialog's topic and its character limit.</summary>
+    /// <summary>The open request: who gets the text and its character limit.</summary>
     public TextReceiver m_queuedSign;
-    public string m_topic;
     public int m_charLimit;
 
     private void Awake()
@@ -79,7 +78,6 @@ public class TextInput : MonoBehaviour
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
         m_queuedSign = sign;
-        m_topic = topic;
         m_charLimit = charLimit;
     }
 
@@ -97,7 +95,6 @@ public class Heightmap : MonoBehaviour
     [Flags]
     public enum Biome
     {
-        None = 0,
         Meadows = 1,
         Swamp = 2,
         Mountain = 4,

@@ -74,8 +74,7 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands,
-            Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish
+            Material = 1, Shoulder = 16
         }
 
         /// <summary>One object per item type: copies of an item keep the same one.</summary>
@@ -96,7 +95,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
             public PieceTable m_buildPieces;
             public StatusEffect m_equipStatusEffect;
         }
@@ -109,23 +107,15 @@ public class Inventory
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private readonly int m_height;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
 
     public int NrOfItemsIncludingStacks()
@@ -167,13 +157,6 @@ public class Inventory
         template.m_dropPrefab = prefab;
         template.m_stack = amount;
         Put(template);
-        return true;
-    }
-
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (item == null || item.m_stack <= 0 || FreeRoomFor(item.m_shared) < item.m_stack) return false;
-        Put(item);
         return true;
     }
 
@@ -249,11 +232,11 @@ public class Inventory
 
 public class Piece : MonoBehaviour
 {
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum ComfortGroup { Chair = 4 }
 
     /// <summary>Int-backed flags; the plugin reads and writes the raw bits.</summary>
     [Flags]
-    public enum UsageTagFlags : int { None = 0 }
+    public enum UsageTagFlags : int { }
 
     [Serializable]
     public class Requirement
@@ -265,8 +248,6 @@ public class Piece : MonoBehaviour
     }
 
     public string m_name = "";
-    public string m_description = "";
-    public Sprite m_icon;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public int m_comfort;
@@ -291,7 +272,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

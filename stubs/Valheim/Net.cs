@@ -32,10 +32,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsDedicated() => false;
-
-    public bool IsServer() => true;
-
-    public long GetUID() => LocalPeerID;
 }
 
 public class ZNetScene : MonoBehaviour
@@ -44,29 +40,15 @@ public class ZNetScene : MonoBehaviour
 
     public List<GameObject> m_prefabs = new List<GameObject>();
 
-    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;
-        m_namedPrefabs.Clear();
-        foreach (GameObject prefab in m_prefabs)
-        {
-            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-        }
     }
 
     private void OnDestroy()
     {
         if (ReferenceEquals(instance, this)) instance = null;
-    }
-
-    /// <summary>By name; prefabs added to m_prefabs after Awake are found in the list.</summary>
-    public GameObject GetPrefab(string name)
-    {
-        if (m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out GameObject prefab) && prefab != null) return prefab;
-        return m_prefabs.Find(p => p != null && p.name == name);
     }
 }
 
@@ -99,17 +81,11 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner() => true;
 
-    public bool HasOwner() => true;
-
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>To the owner, which is this peer.</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -172,8 +148,6 @@ public class ZDO
 
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
 
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
@@ -184,8 +158,6 @@ public class ZDO
 
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
 }
 
@@ -197,5 +169,4 @@ public static class ZDOVars
     public static readonly int s_startTime = "startTime".GetStableHashCode();
     public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
     public static readonly int s_accTime = "accTime".GetStableHashCode();
-    public static readonly int s_enabled = "enabled".GetStableHashCode();
 }

@@ -105,18 +105,9 @@ public class EffectList
 
 public class PrivateArea : MonoBehaviour
 {
-    public string m_name = "Guard stone";
-    public float m_radius = 10f;
     public EffectList m_activateEffect = new EffectList();
     public EffectList m_deactivateEffect = new EffectList();
     public GameObject m_connectEffect;
-
-    /// <summary>On while its ZDO says "enabled".</summary>
-    public bool IsEnabled()
-    {
-        ZNetView nview = GetComponent<ZNetView>();
-        return nview != null && nview.IsValid() && nview.GetZDO().GetBool(ZDOVars.s_enabled);
-    }
 }
 
 public class GuidePoint : MonoBehaviour

@@ -6,13 +6,12 @@ using UnityEngine;
 
 public class Ship : MonoBehaviour
 {
-    public enum Speed { Stop, Back, Slow, Half, Full }
+    public enum Speed { Stop, Back }
 
     public float m_sailForceFactor = 0.1f;
     public float m_sailForceOffset;
     public float m_backwardForce = 0.5f;
     public float m_rudderSpeed = 0.5f;
-    public float m_rudderRotationMax = 30f;
     public float m_stearVelForceFactor = 0.1f;
     public float m_stearForce = 0.5f;
     public float m_dampingForward = 0.05f;
@@ -73,17 +72,7 @@ public class WearNTear : MonoBehaviour
     [NonSerialized]
     public Action m_onDamaged;
 
-    private float m_damageTaken;
     private bool m_destroyed;
-
-    /// <summary>Raises m_onDamaged; at m_health total damage the piece is destroyed.</summary>
-    public void Damage(float damage)
-    {
-        if (m_destroyed) return;
-        m_damageTaken += damage;
-        m_onDamaged?.Invoke();
-        if (m_damageTaken >= m_health) Destroy();
-    }
 
     /// <summary>Raises m_onDestroyed, then destroys the object.</summary>
     public void Destroy()
@@ -99,11 +88,10 @@ public class HitData
 {
     public enum HitType
     {
-        Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact,
-        Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean
+        Impact = 11, Boat = 17
     }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Resistant = 1, VeryResistant = 5 }
 
     [Serializable]
     public struct DamageModifiers
@@ -111,13 +99,6 @@ public class HitData
         public DamageModifier m_blunt;
         public DamageModifier m_slash;
         public DamageModifier m_pierce;
-        public DamageModifier m_chop;
-        public DamageModifier m_pickaxe;
-        public DamageModifier m_fire;
-        public DamageModifier m_frost;
-        public DamageModifier m_lightning;
-        public DamageModifier m_poison;
-        public DamageModifier m_spirit;
     }
 }
 
