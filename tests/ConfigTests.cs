@@ -283,8 +283,6 @@ namespace TortaVel.Tests
             entry.Value = value;
         }
 
-        private static GameObject Scroll(string name) => Launch.scrolls.Single(s => s.name == name);
-
         private static Recipe DbRecipe(string name) => ObjectDB.instance.m_recipes.Single(r => r.name == name);
 
         private static string Cost(Piece.Requirement[] resources) => string.Join(",", resources.Select(r => r.m_resItem.name + ":" + r.m_amount));

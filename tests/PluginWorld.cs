@@ -41,6 +41,9 @@ namespace TortaVel.Tests
 
         protected static GameObject Prefab(string name) => ZNetScene.instance.m_prefabs.Find(p => p != null && p.name == name);
 
+        /// <summary>A loaded schematic placeholder by name.</summary>
+        protected static GameObject Scroll(string name) => Launch.scrolls.Find(s => s.name == name);
+
         /// <summary>Gives a bundle placeholder an ItemDrop, as the real schematic or item prefab has.</summary>
         protected static ItemDrop GiveItemDrop(GameObject placeholder)
         {

@@ -36,8 +36,6 @@ namespace TortaVel.Tests
             StandIn.Advance(0f);
         }
 
-        private static GameObject Scroll(string name) => Launch.scrolls.Find(s => s.name == name);
-
         /// <summary>Spawns a ship prefab x metres from the station and lets it start.</summary>
         private static ShipExtensionManager SpawnShip(string name, float x = 0f)
         {

@@ -750,7 +750,7 @@ namespace TortaVel
         /// Uses zNetItems when no list is given. Returns null, after logging, when the name is not
         /// found or the prefab has no ItemDrop. The resources are always marked as recoverable.
         /// </summary>
-        private Piece.Requirement GetRequirement(string name, int amount, int amountPerLevel = 0, List<GameObject> itemlist = null)
+        internal Piece.Requirement GetRequirement(string name, int amount, int amountPerLevel = 0, List<GameObject> itemlist = null)
         {
             List<GameObject> searchList = itemlist ?? zNetItems;
             GameObject gameObject = searchList != null ? searchList.Find(x => x != null && x.name == name) : null;

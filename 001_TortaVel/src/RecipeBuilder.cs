@@ -50,7 +50,7 @@ namespace TortaVel
                     string configured = ModConfig.GetSchematicRecipe(scroll.name);
                     List<Piece.Requirement> cost = string.IsNullOrWhiteSpace(configured) || string.Equals(configured.Trim(), "default", System.StringComparison.OrdinalIgnoreCase)
                         ? fallback
-                        : RecipeSpec.BuildRequirements(configured, (prefab, amount) => GetRequirement(prefab, amount, objectDbItems), scroll.name, fallback);
+                        : RecipeSpec.BuildRequirements(configured, (prefab, amount) => Launch.objectRecipes.GetRequirement(prefab, amount, 0, objectDbItems), scroll.name, fallback);
                     recipes.Add(CreateRecipe(itemDrop, scribe, cost));
                 }
             }
@@ -96,29 +96,11 @@ namespace TortaVel
             List<Piece.Requirement> requirements = new List<Piece.Requirement>();
             foreach (RecipeIngredient ingredient in ingredients)
             {
-                Piece.Requirement requirement = GetRequirement(ingredient.Prefab, ingredient.Amount, objectDbItems);
+                Piece.Requirement requirement = Launch.objectRecipes.GetRequirement(ingredient.Prefab, ingredient.Amount, 0, objectDbItems);
                 if (requirement == null) { Debug.LogWarning("[TortaVel] Built-in recipe for " + context + " references missing prefab '" + ingredient.Prefab + "'. Recipe skipped."); return null; }
                 requirements.Add(requirement);
             }
             return requirements;
-        }
-
-        /// <summary>
-        /// Returns null when the name is not found or the prefab has no ItemDrop. The resources
-        /// are always marked as recoverable.
-        /// </summary>
-        private static Piece.Requirement GetRequirement(string name, int amount, List<GameObject> itemlist)
-        {
-            GameObject gameObject = itemlist != null ? itemlist.Find(x => x != null && x.name == name) : null;
-            ItemDrop itemDrop = gameObject != null ? gameObject.GetComponent<ItemDrop>() : null;
-            if (itemDrop == null) return null;
-            return new Piece.Requirement()
-            {
-                m_amount = amount,
-                m_amountPerLevel = 0,
-                m_recover = true,
-                m_resItem = itemDrop
-            };
         }
 
         private static ItemDrop GetItemDrop(GameObject prefab)
