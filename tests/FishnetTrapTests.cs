@@ -10,6 +10,14 @@ namespace TortaVel.Tests
         private FishnetTrap Trap;
         private Player User;
 
+        // The bundle's trap is built on a Smelter, which is taken off while the prefab is still an asset.
+        [Fact]
+        public void TheTrapLosesItsSmelterAsItLoads()
+        {
+            ReloadPluginWithBundle(asset => asset("prefabs/pieces/FishnetTrap.prefab").AddComponent<Smelter>());
+            Assert.Null(Launch.pieces.Find(p => p.name == "FishnetTrap").GetComponent<Smelter>());
+        }
+
         // J21
         [Fact]
         public void BaitIsTakenFromThePlayerAndQueued()

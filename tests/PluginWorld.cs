@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using TortaVel;
 using TortaVel.Example;
 using UnityEngine;
@@ -40,6 +41,27 @@ namespace TortaVel.Tests
         protected void StartGame(params GameObject[] moreGamePrefabs) => GamePrefabs = GameHost.StartGame(moreGamePrefabs);
 
         protected static GameObject Prefab(string name) => ZNetScene.instance.m_prefabs.Find(p => p != null && p.name == name);
+
+        private static Action<AssetBundle> fillBundle;
+
+        private static void FillBundle(AssetBundle __result)
+        {
+            if (__result != null) fillBundle?.Invoke(__result);
+        }
+
+        /// <summary>
+        /// Loads the plugin again, its bundle's prefabs holding from the start what fill gives them
+        /// (by path under the bundle's base folder), as the real bundle's prefabs do when Awake reads them.
+        /// </summary>
+        protected void ReloadPluginWithBundle(Action<Func<string, GameObject>> fill)
+        {
+            UnityEngine.Object.Destroy(Plugin.gameObject);
+            var hook = new Harmony("tests.bundle-content");
+            hook.Patch(AccessTools.Method(typeof(Launch), nameof(Launch.GetAssetBundleFromResources)), postfix: new HarmonyMethod(typeof(PluginWorld), nameof(FillBundle)));
+            fillBundle = bundle => fill(path => bundle.LoadAsset<GameObject>("Assets/custom/tortavel/" + path));
+            try { Plugin = (Launch)GameHost.LoadPlugins(typeof(Launch).Assembly.Location, GameRoot).Single(); }
+            finally { hook.UnpatchAll(hook.Id); fillBundle = null; }
+        }
 
         /// <summary>A loaded schematic placeholder by name.</summary>
         protected static GameObject Scroll(string name) => Launch.scrolls.Find(s => s.name == name);

@@ -285,7 +285,7 @@ namespace TortaVel.Tests
             AudioSource bell = hidden.AddComponent<AudioSource>();
             StartGame();
 
-            AudioMixerGroup master = AudioMan.instance.m_masterMixer.outputAudioMixerGroup;
+            AudioMixerGroup master = AudioMan.instance.m_masterMixer.FindMatchingGroups("Master")[0];
             Assert.Same(master, horn.outputAudioMixerGroup);
             Assert.Same(master, bell.outputAudioMixerGroup);
         }
@@ -312,28 +312,6 @@ namespace TortaVel.Tests
             magica.SerializeData.clothType = ClothType.MeshCloth;
             magica.SerializeData.sourceRenderers.Add(renderer);
             return cape;
-        }
-
-        /// <summary>As StartGame, with more of the game's own prefabs in the scene and ObjectDB.</summary>
-        private static Action<AssetBundle> fillBundle;
-
-        private static void FillBundle(AssetBundle __result)
-        {
-            if (__result != null) fillBundle?.Invoke(__result);
-        }
-
-        /// <summary>
-        /// Loads the plugin again, its bundle's prefabs holding from the start what fill gives them
-        /// (by path under the bundle's base folder), as the real bundle's prefabs do when Awake reads them.
-        /// </summary>
-        private void ReloadPluginWithBundle(Action<Func<string, GameObject>> fill)
-        {
-            UnityEngine.Object.Destroy(Plugin.gameObject);
-            var hook = new Harmony("tests.bundle-content");
-            hook.Patch(AccessTools.Method(typeof(Launch), nameof(Launch.GetAssetBundleFromResources)), postfix: new HarmonyMethod(typeof(WorldTests), nameof(FillBundle)));
-            fillBundle = bundle => fill(path => bundle.LoadAsset<GameObject>("Assets/custom/tortavel/" + path));
-            try { Plugin = (Launch)GameHost.LoadPlugins(typeof(Launch).Assembly.Location, GameRoot).Single(); }
-            finally { hook.UnpatchAll(hook.Id); fillBundle = null; }
         }
     }
 }

@@ -60,7 +60,8 @@ namespace Brivovel.Shared
             }
             try
             {
-                var group = audioMan.m_masterMixer.outputAudioMixerGroup;
+                // The mixer's root group is "Master"; the mixer's own outputAudioMixerGroup is empty.
+                var group = audioMan.m_masterMixer.FindMatchingGroups("Master")[0];
                 int routed = 0;
                 foreach (GameObject prefab in Prefabs)
                 {

@@ -142,11 +142,10 @@ namespace TortaVel
             // would fail.
             string resourceName = assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith(filename, StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrEmpty(resourceName)) { Debug.LogError("[TortaVel] Embedded asset bundle not found: " + filename); return null; }
-            using (Stream stream = assembly.GetManifestResourceStream(resourceName))
-            {
-                if (stream == null) { Debug.LogError("[TortaVel] Could not open embedded asset bundle stream: " + resourceName); return null; }
-                return AssetBundle.LoadFromStream(stream);
-            }
+            // The stream stays open: the bundle reads its assets from it for as long as it is loaded.
+            Stream stream = assembly.GetManifestResourceStream(resourceName);
+            if (stream == null) { Debug.LogError("[TortaVel] Could not open embedded asset bundle stream: " + resourceName); return null; }
+            return AssetBundle.LoadFromStream(stream);
         }
 
         private static bool LoadPrefabs()
@@ -189,7 +188,7 @@ namespace TortaVel
                 if (prefab == null) { Debug.LogWarning("[TortaVel] Build prefab not found: " + name); continue; }
                 // The fishnet trap prefab has its Smelter removed right away, while it is still a
                 // bundle asset and before it is added to pieces.
-                if (name == "FishnetTrap") { Smelter smelter = prefab.GetComponent<Smelter>(); if (smelter != null) DestroyImmediate(smelter); }
+                if (name == "FishnetTrap") { Smelter smelter = prefab.GetComponent<Smelter>(); if (smelter != null) DestroyImmediate(smelter, true); }
                 ShaderReplacment.Replace(prefab);
                 pieces.Add(prefab);
             }

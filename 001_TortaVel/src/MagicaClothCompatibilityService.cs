@@ -442,7 +442,7 @@ namespace TortaVel
                 // The half-configured component is removed before rethrowing, so a failed
                 // conversion never leaves a second cloth beside the legacy one, which the caller
                 // keeps enabled.
-                UnityEngine.Object.DestroyImmediate(replacement);
+                UnityEngine.Object.DestroyImmediate(replacement, true);
                 throw;
             }
         }

@@ -692,8 +692,8 @@ namespace TortaVel
             if (shader == null)
                 return false;
 
-            // Only accept an actual name match.
-            if (!string.Equals(shader.name, expectedName, StringComparison.Ordinal))
+            // Only accept an actual name match, or the shader explicitly trusted under that name.
+            if (!string.Equals(shader.name, expectedName, StringComparison.Ordinal) && !(TrustedShaderOverrides.TryGetValue(expectedName.Trim(), out Shader trusted) && trusted == shader))
             {
                 return false;
             }

@@ -272,14 +272,14 @@ namespace TortaVel {
                 else if (score == bestScore && best != renderer)
                 {
                     // On a tie an active renderer replaces an inactive best and clears the
-                    // ambiguity; any other tie, including two active renderers, marks the result
-                    // ambiguous.
+                    // ambiguity, and an inactive one never displaces an active best; any other
+                    // tie, including two active renderers, marks the result ambiguous.
                     if (renderer.gameObject.activeInHierarchy && (best == null || !best.gameObject.activeInHierarchy))
                     {
                         best = renderer;
                         ambiguous = false;
                     }
-                    else
+                    else if (renderer.gameObject.activeInHierarchy || !best.gameObject.activeInHierarchy)
                     {
                         ambiguous = true;
                     }

@@ -508,6 +508,7 @@ namespace TortaVel
             // waiting.
             if (m_nview == null || !m_nview.IsValid() || m_container == null || m_container.IsInUse())
             {
+                if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC(uid, RpcResponse, m_container == null ? 2 : 4);
                 isInUse = false;
                 _collectRoutine = null;
                 yield break;

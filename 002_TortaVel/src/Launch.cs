@@ -14,6 +14,7 @@ using System.Reflection.Emit;
 namespace TortaVel
 {
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
+    [HarmonyPatch]
     public sealed class Launch : BaseUnityPlugin
     {
         public const string PluginGUID = "brivovel.beldevio.TortaVel";
@@ -309,7 +310,7 @@ namespace TortaVel
                         {
                             // Routes the new prefabs' audio through the game's master mixer, so
                             // the game's volume settings apply to them.
-                            source.outputAudioMixerGroup = __instance.m_masterMixer.outputAudioMixerGroup;
+                            source.outputAudioMixerGroup = __instance.m_masterMixer.FindMatchingGroups("Master")[0];
                         }
                     }
                 }
@@ -381,18 +382,16 @@ namespace TortaVel
                 return null;
             }
 
-            using (Stream stream = thisExe.GetManifestResourceStream(resource))
+            Stream stream = thisExe.GetManifestResourceStream(resource);
+            if (stream == null)
             {
-                if (stream == null)
-                {
-                    Debug.LogError("[TortaVel] Could not open embedded asset bundle stream: " + resource);
-                    return null;
-                }
-
-                // The stream is disposed right after LoadFromStream returns, which loads the
-                // bundle synchronously.
-                return AssetBundle.LoadFromStream(stream);
+                Debug.LogError("[TortaVel] Could not open embedded asset bundle stream: " + resource);
+                return null;
             }
+
+            // The stream stays open: the bundle reads its assets from it for as long as it is
+            // loaded.
+            return AssetBundle.LoadFromStream(stream);
         }
 
         private static bool LoadPrefabs()
@@ -475,8 +474,8 @@ namespace TortaVel
                     if (smelter != null)
                     {
                         // The trap prefab arrives with a Smelter component, which is removed
-                        // before use.
-                        Object.DestroyImmediate(smelter);
+                        // before use. It is still a bundle asset, so asset destruction is allowed.
+                        Object.DestroyImmediate(smelter, true);
                     }
                 }
 

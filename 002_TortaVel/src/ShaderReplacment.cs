@@ -104,7 +104,7 @@ public static class ShaderReplacment
                     // Streamed scene bundles do not allow LoadAllAssets, so each asset name is
                     // loaded one at a time and non-shaders are dropped.
                     loadedShaders = assetBundle.isStreamedSceneAssetBundle
-                        ? assetBundle.GetAllAssetNames().Select(assetBundle.LoadAsset<Shader>).Where(shader => shader != null)
+                        ? assetBundle.GetAllAssetNames().Select(assetBundle.LoadAsset<Shader>).Where(shader => shader != null).ToArray()
                         : assetBundle.LoadAllAssets<Shader>();
                 }
                 catch (System.Exception)

@@ -62,9 +62,12 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Audio
 {
+    /// <summary>A mixer with only its root group, "Master"; its own output group is empty, as a top-level mixer's is.</summary>
     public class AudioMixer : Object
     {
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+        private readonly AudioMixerGroup master = new AudioMixerGroup { name = "Master" };
+
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => master.name.StartsWith(subPath, System.StringComparison.Ordinal) ? new[] { master } : new AudioMixerGroup[0];
     }
 
     public class AudioMixerGroup : Object

@@ -80,7 +80,13 @@ namespace UnityEngine
         /// <summary>Destroys at once (the stand-in does not defer to the end of the frame).</summary>
         public static void Destroy(Object obj) { StandIn.DestroyObject(obj); }
 
-        public static void DestroyImmediate(Object obj) { StandIn.DestroyObject(obj); }
+        /// <summary>Refuses a part of an asset (prefab) unless allowDestroyingAssets is set.</summary>
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
+        {
+            GameObject go = obj as GameObject ?? (obj as Component)?.go;
+            if (!allowDestroyingAssets && !(go is null) && go.InAsset) { Debug.LogError("Destroying assets is not permitted to avoid data loss."); return; }
+            StandIn.DestroyObject(obj);
+        }
     }
 
     /// <summary>Marks a private field as copied by Instantiate.</summary>

@@ -241,21 +241,28 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Reads the stream; LoadAsset gives blank placeholders named after the asset file, one per path and type.</summary>
+    /// <summary>
+    /// Keeps the stream and reads it again for each new asset, so the stream must stay open while the bundle is used;
+    /// LoadAsset gives blank placeholders named after the asset file, one per path and type.
+    /// </summary>
     public class AssetBundle : Object
     {
         private readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
+        private Stream stream;
 
         public static AssetBundle LoadFromStream(Stream stream)
         {
             stream.CopyTo(Stream.Null);
-            return new AssetBundle();
+            return new AssetBundle { stream = stream };
         }
 
         public T LoadAsset<T>(string name) where T : Object
         {
             string key = typeof(T).FullName + "|" + name.ToLowerInvariant();
             if (loaded.TryGetValue(key, out Object cached) && cached) return (T)cached;
+            if (!stream.CanRead) { Debug.LogError("The AssetBundle's stream is closed; cannot load '" + name + "'."); return null; }
+            stream.Position = 0;
+            stream.CopyTo(Stream.Null);
             string assetName = Path.GetFileNameWithoutExtension(name);
             Object asset;
             if (typeof(T) == typeof(GameObject))

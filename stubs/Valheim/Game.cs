@@ -23,9 +23,8 @@ public class AudioMan : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        // The game's mixer is an asset; here one is made when none was set, with its master group.
+        // The game's mixer is an asset; here one is made when none was set.
         if (m_masterMixer == null) m_masterMixer = new AudioMixer { name = "Mixer" };
-        if (m_masterMixer.outputAudioMixerGroup == null) m_masterMixer.outputAudioMixerGroup = new AudioMixerGroup { name = "Master" };
     }
 
     private void OnDestroy()
