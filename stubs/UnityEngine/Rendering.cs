@@ -242,8 +242,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Keeps the stream and reads it again for each new asset, so the stream must stay open while the bundle is used;
-    /// LoadAsset gives blank placeholders named after the asset file, one per path and type.
+    /// Keeps the stream, which must stay open while the bundle is used; LoadAsset gives blank placeholders named after
+    /// the asset file, one per path and type.
     /// </summary>
     public class AssetBundle : Object
     {
@@ -261,8 +261,6 @@ namespace UnityEngine
             string key = typeof(T).FullName + "|" + name.ToLowerInvariant();
             if (loaded.TryGetValue(key, out Object cached) && cached) return (T)cached;
             if (!stream.CanRead) { Debug.LogError("The AssetBundle's stream is closed; cannot load '" + name + "'."); return null; }
-            stream.Position = 0;
-            stream.CopyTo(Stream.Null);
             string assetName = Path.GetFileNameWithoutExtension(name);
             Object asset;
             if (typeof(T) == typeof(GameObject))
