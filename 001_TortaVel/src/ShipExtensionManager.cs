@@ -122,7 +122,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 	{
 		UnregisterActiveShip();
 		ShipyardStation.m_ships.Remove(this);
-		if (m_destroyHooked && (Object)m_wearNtear != (Object)null)
+		if (m_destroyHooked && m_wearNtear != null)
 		{
 			m_wearNtear.m_onDestroyed -= OnShipDestroyed;
 			m_destroyHooked = false;
@@ -141,15 +141,15 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	internal void RefreshConfiguredBaseStats()
 	{
-		if ((Object)m_ship == (Object)null)
+		if (m_ship == null)
 			m_ship = GetComponent<Ship>();
-		if ((Object)m_wearNtear == (Object)null)
+		if (m_wearNtear == null)
 			m_wearNtear = GetComponent<WearNTear>();
-		if ((Object)m_body == (Object)null)
+		if (m_body == null)
 			m_body = GetComponent<Rigidbody>();
 
 		string boatName = ShipStatService.GetConfigName(m_type);
-		if ((Object)m_ship != (Object)null && !string.IsNullOrEmpty(boatName) &&
+		if (m_ship != null && !string.IsNullOrEmpty(boatName) &&
 			ShipStatService.TryApplyConfiguredBase(gameObject, boatName, out ShipStatSnapshot configuredBase))
 		{
 			m_configuredBaseStats = configuredBase;
@@ -171,7 +171,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 		RegisterActiveShip();
 		ApplyLocalHammerRemovalSetting();
 
-		if ((Object)m_nview == (Object)null || !m_nview.IsValid() || m_nview.GetZDO() == null || (Object)m_ship == (Object)null || (Object)m_wearNtear == (Object)null)
+		if (m_nview == null || !m_nview.IsValid() || m_nview.GetZDO() == null || m_ship == null || m_wearNtear == null)
 			return;
 
 		if (!m_hasConfiguredBaseStats)
@@ -185,7 +185,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 			}
 		}
 
-		if ((Object)m_piece != (Object)null)
+		if (m_piece != null)
 		{
 			m_piece.m_comfort = Mathf.Max(1, m_piece.m_comfort);
 		}
@@ -207,9 +207,9 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	internal void ApplyLocalHammerRemovalSetting()
 	{
-		if ((Object)m_piece == (Object)null)
+		if (m_piece == null)
 			m_piece = GetComponent<Piece>();
-		if ((Object)m_piece != (Object)null)
+		if (m_piece != null)
 			m_piece.m_canBeRemoved = ModConfig.IsHammerShipRemovalAllowed();
 	}
 
@@ -621,16 +621,16 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	private bool HasActiveStorageToken(string token)
 	{
-		if ((Object)customize == (Object)null || string.IsNullOrEmpty(token))
+		if (customize == null || string.IsNullOrEmpty(token))
 			return false;
 		Transform storage = customize.transform.Find("storage");
-		if ((Object)storage == (Object)null || !storage.gameObject.activeSelf)
+		if (storage == null || !storage.gameObject.activeSelf)
 			return false;
 		Transform[] all = storage.GetComponentsInChildren<Transform>(true);
 		for (int i = 0; i < all.Length; i++)
 		{
 			Transform node = all[i];
-			if ((Object)node == (Object)null || node == storage || IsLegacyVanillaStorageShield(node, storage))
+			if (node == null || node == storage || IsLegacyVanillaStorageShield(node, storage))
 				continue;
 			if (!IsInStorageTokenBranch(node, storage, token))
 				continue;
@@ -642,9 +642,9 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	private static bool IsInStorageTokenBranch(Transform node, Transform storageRoot, string token)
 	{
-		if ((Object)node == (Object)null || (Object)storageRoot == (Object)null || string.IsNullOrEmpty(token))
+		if (node == null || storageRoot == null || string.IsNullOrEmpty(token))
 			return false;
-		for (Transform current = node; (Object)current != (Object)null && current != storageRoot; current = current.parent)
+		for (Transform current = node; current != null && current != storageRoot; current = current.parent)
 		{
 			if (current.name.IndexOf(token, System.StringComparison.OrdinalIgnoreCase) >= 0)
 				return true;
@@ -656,7 +656,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 	// from the storage upgrade tokens.
 	private static bool IsLegacyVanillaStorageShield(Transform node, Transform storageRoot)
 	{
-		for (Transform current = node; (Object)current != (Object)null && current != storageRoot; current = current.parent)
+		for (Transform current = node; current != null && current != storageRoot; current = current.parent)
 		{
 			if (current.name.IndexOf("Shield", System.StringComparison.OrdinalIgnoreCase) >= 0)
 				return true;
@@ -666,21 +666,21 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	private static void SetDrakkarStorageState(Transform storage, bool barrelsInstalled, bool cratesInstalled)
 	{
-		if ((Object)storage == (Object)null)
+		if (storage == null)
 			return;
 		storage.gameObject.SetActive(true);
 		Transform[] all = storage.GetComponentsInChildren<Transform>(true);
-		for (int pass = 0; pass < all.Length; pass++)
+		for (int i = 0; i < all.Length; i++)
 		{
-			Transform node = all[pass];
-			if ((Object)node == (Object)null || node == storage)
+			Transform node = all[i];
+			if (node == null || node == storage)
 				continue;
 			node.gameObject.SetActive(false);
 		}
-		for (int pass = 0; pass < all.Length; pass++)
+		for (int i = 0; i < all.Length; i++)
 		{
-			Transform node = all[pass];
-			if ((Object)node == (Object)null || node == storage || IsLegacyVanillaStorageShield(node, storage))
+			Transform node = all[i];
+			if (node == null || node == storage || IsLegacyVanillaStorageShield(node, storage))
 				continue;
 			bool shouldShow = (barrelsInstalled && IsInStorageTokenBranch(node, storage, "barrell")) ||
 				(cratesInstalled && IsInStorageTokenBranch(node, storage, "default"));
@@ -693,8 +693,8 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	private static bool IsChildActive(Transform root, string path)
 	{
-		Transform child = (Object)root != (Object)null ? root.Find(path) : null;
-		return (Object)child != (Object)null && child.gameObject.activeSelf;
+		Transform child = root != null ? root.Find(path) : null;
+		return child != null && child.gameObject.activeSelf;
 	}
 
 	private bool ApplyOars()
@@ -712,7 +712,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 		foreach (KeyValuePair<Ship, ShipExtensionManager> activeManager in ActiveManagers)
 		{
 			ShipExtensionManager manager = activeManager.Value;
-			if ((Object)manager != (Object)null && manager.isActiveAndEnabled)
+			if (manager != null && manager.isActiveAndEnabled)
 				manager.RefreshConfiguredBaseStats();
 		}
 	}
@@ -720,9 +720,9 @@ public sealed class ShipExtensionManager : MonoBehaviour
 	internal static bool TryGetActive(Ship ship, out ShipExtensionManager manager)
 	{
 		manager = null;
-		if ((Object)ship == (Object)null)
+		if (ship == null)
 			return false;
-		if (!ActiveManagers.TryGetValue(ship, out manager) || (Object)manager == (Object)null || !manager.isActiveAndEnabled || (Object)manager.m_ship != (Object)ship)
+		if (!ActiveManagers.TryGetValue(ship, out manager) || manager == null || !manager.isActiveAndEnabled || manager.m_ship != ship)
 		{
 			ActiveManagers.Remove(ship);
 			manager = null;
@@ -733,15 +733,15 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	private void RegisterActiveShip()
 	{
-		if ((Object)m_ship != (Object)null && isActiveAndEnabled)
+		if (m_ship != null && isActiveAndEnabled)
 			ActiveManagers[m_ship] = this;
 	}
 
 	private void UnregisterActiveShip()
 	{
-		if ((Object)m_ship == (Object)null)
+		if (m_ship == null)
 			return;
-		if (ActiveManagers.TryGetValue(m_ship, out ShipExtensionManager manager) && (Object)manager == (Object)this)
+		if (ActiveManagers.TryGetValue(m_ship, out ShipExtensionManager manager) && manager == this)
 			ActiveManagers.Remove(m_ship);
 	}
 
@@ -888,10 +888,10 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 		int totalHealthBonus = shieldHealth + tentHealth + ramHealth + supplyHealth + supply2Health + armorHealth;
 		int totalMassBonus = shieldHealth + tentHealth + ramHealth + supplyHealth + supply2Health;
-		if ((Object)m_wearNtear != (Object)null)
+		if (m_wearNtear != null)
 			m_wearNtear.m_health = m_configuredBaseStats.Health + totalHealthBonus;
-		if ((Object)m_body != (Object)null)
-			m_body.mass = m_configuredBaseStats.Mass + (float)totalMassBonus / 2f;
+		if (m_body != null)
+			m_body.mass = m_configuredBaseStats.Mass + totalMassBonus / 2f;
 	}
 
 	private bool SetSailPattern(int id)
@@ -900,7 +900,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 			return false;
 
 		SkinnedMeshRenderer target = ResolveLiveSailRenderer();
-		if ((Object)target == (Object)null)
+		if (target == null)
 			return false;
 
 		Texture replacement = textures[id];
@@ -932,7 +932,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	private SkinnedMeshRenderer ResolveLiveSailRenderer()
 	{
-		if ((Object)m_ship == (Object)null)
+		if (m_ship == null)
 			m_ship = GetComponent<Ship>();
 		return ShipSailResolver.Resolve(gameObject, m_ship, sail);
 	}
@@ -945,10 +945,10 @@ public sealed class ShipExtensionManager : MonoBehaviour
 		if (!Launch.shipProcessor.EnsureShipHeads(gameObject) || !HasHeadVariant(id))
 			return false;
 
-		Transform ship = base.transform.Find("ship/visual");
-		Transform hullNew = ship != null ? ship.Find("hull_new") : null;
-		Transform hullWorn = ship != null ? ship.Find("hull_worn") : null;
-		Transform hullBroken = ship != null ? ship.Find("hull_broken") : null;
+		Transform visual = base.transform.Find("ship/visual");
+		Transform hullNew = visual != null ? visual.Find("hull_new") : null;
+		Transform hullWorn = visual != null ? visual.Find("hull_worn") : null;
+		Transform hullBroken = visual != null ? visual.Find("hull_broken") : null;
 		string target = DrakkarHeadNames[id];
 		if (hullNew == null || hullWorn == null || hullBroken == null ||
 			hullNew.Find(target) == null || hullWorn.Find(target) == null || hullBroken.Find(target) == null)
@@ -975,10 +975,10 @@ public sealed class ShipExtensionManager : MonoBehaviour
 	{
 		if (id < 0 || id >= DrakkarHeadNames.Length)
 			return false;
-		Transform ship = base.transform.Find("ship/visual");
-		Transform hullNew = ship != null ? ship.Find("hull_new") : null;
-		Transform hullWorn = ship != null ? ship.Find("hull_worn") : null;
-		Transform hullBroken = ship != null ? ship.Find("hull_broken") : null;
+		Transform visual = base.transform.Find("ship/visual");
+		Transform hullNew = visual != null ? visual.Find("hull_new") : null;
+		Transform hullWorn = visual != null ? visual.Find("hull_worn") : null;
+		Transform hullBroken = visual != null ? visual.Find("hull_broken") : null;
 		if (hullNew == null || hullWorn == null || hullBroken == null)
 			return false;
 		string target = DrakkarHeadNames[id];
@@ -995,7 +995,7 @@ public sealed class ShipExtensionManager : MonoBehaviour
 
 	private static Transform FindChild(Transform root, string path)
 	{
-		return (Object)root != (Object)null ? root.Find(path) : null;
+		return root != null ? root.Find(path) : null;
 	}
 
 	private static bool SetChildActive(Transform root, string path, bool active)
