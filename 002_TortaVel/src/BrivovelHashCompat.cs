@@ -67,12 +67,12 @@ public static class BrivovelHashCompat
     /// </summary>
     private static int FallbackStableHash(string value)
     {
-        int num = 5381;
-        int num2 = num;
+        int evenHash = 5381;
+        int oddHash = evenHash;
 
         for (int i = 0; i < value.Length; i += 2)
         {
-            num = ((num << 5) + num) ^ value[i];
+            evenHash = ((evenHash << 5) + evenHash) ^ value[i];
 
             // On odd lengths the last character goes only into the even chain.
             if (i == value.Length - 1)
@@ -80,9 +80,9 @@ public static class BrivovelHashCompat
                 break;
             }
 
-            num2 = ((num2 << 5) + num2) ^ value[i + 1];
+            oddHash = ((oddHash << 5) + oddHash) ^ value[i + 1];
         }
 
-        return num + (num2 * 1566083941);
+        return evenHash + (oddHash * 1566083941);
     }
 }

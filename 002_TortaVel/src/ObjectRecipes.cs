@@ -136,11 +136,11 @@ namespace TortaVel
                         reqs.Add(GetRequirement("RoundLog", 2, 0, zNetItems));
                         reqs.Add(GetRequirement("Tar", 2, 0, zNetItems));
                         cs_piece.m_resources = reqs.Where(r => r != null).ToArray();
-                        Fireplace f = cs_piece.gameObject.GetComponent<Fireplace>();
+                        Fireplace fireplace = cs_piece.gameObject.GetComponent<Fireplace>();
                         ItemDrop fuel = GetItemDrop("Tar");
                         // The torch's fuel is changed to Tar only when both the Fireplace and the
                         // Tar item exist. Otherwise the prefab's original fuel stays.
-                        if (f != null && fuel != null) f.m_fuelItem = fuel;
+                        if (fireplace != null && fuel != null) fireplace.m_fuelItem = fuel;
                         break;
                     case "bridge_rope":
                         cs_piece.m_craftingStation = GetCraftingStation("piece_workbench");
@@ -317,21 +317,21 @@ namespace TortaVel
         /// whose bait or fish prefab is missing is left out, so the list can be shorter than
         /// fishBaitNames, and it is empty if zNetItems is not loaded.
         /// </summary>
-        private void setupFishtrapConversions(FishnetTrap FishnetTrap)
+        private void setupFishtrapConversions(FishnetTrap trap)
         {
-            List<FishnetTrap.ItemConversion> ic = new List<FishnetTrap.ItemConversion>();
+            List<FishnetTrap.ItemConversion> conversions = new List<FishnetTrap.ItemConversion>();
             // The order of fishBaitNames becomes the order of the conversion list. A name added
             // here without a matching case in singleConversion gives null and is skipped.
-            foreach (string fishconversion in fishBaitNames)
+            foreach (string baitName in fishBaitNames)
             {
-                ItemConversion cnv = singleConversion(fishconversion);
-                if (cnv != null)
+                ItemConversion conversion = singleConversion(baitName);
+                if (conversion != null)
                 {
-                    ic.Add(cnv);
+                    conversions.Add(conversion);
                 }
             }
-            Launch.fishConversions = ic;
-            FishnetTrap.m_conversion = ic;
+            Launch.fishConversions = conversions;
+            trap.m_conversion = conversions;
         }
         private string[] fishBaitNames = new string[] {   // bait names
                 "FishingBait",
@@ -417,31 +417,31 @@ namespace TortaVel
         /// count as a Chair for comfort. The comfort value rises by ship: 2 for Karve and Knarr, 3
         /// for Snekke, 4 for Drakkar, and 5 for Holk and the Ashlands Drakkar.
         /// </summary>
-        public void createAshlandsDrakkarRecipe(GameObject shipyard)
+        public void createAshlandsDrakkarRecipe(GameObject ship)
         {
-            Piece cs_shipyard = shipyard != null ? shipyard.GetComponent<Piece>() : null;
-            if (cs_shipyard == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
+            Piece cs_ship = ship != null ? ship.GetComponent<Piece>() : null;
+            if (cs_ship == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
 
-            List<Piece.Requirement> shipyardReqs = new List<Piece.Requirement>();
+            List<Piece.Requirement> shipReqs = new List<Piece.Requirement>();
 
-            shipyardReqs.Add(GetRequirement("FineWood", amount: 50));
-            shipyardReqs.Add(GetRequirement("IronNails", amount: 350));
-            shipyardReqs.Add(GetRequirement("Tar", amount: 25));
-            shipyardReqs.Add(GetRequirement("YggdrasilWood", amount: 40));
-            shipyardReqs.Add(GetRequirement("CeramicPlate", amount: 40));
+            shipReqs.Add(GetRequirement("FineWood", amount: 50));
+            shipReqs.Add(GetRequirement("IronNails", amount: 350));
+            shipReqs.Add(GetRequirement("Tar", amount: 25));
+            shipReqs.Add(GetRequirement("YggdrasilWood", amount: 40));
+            shipReqs.Add(GetRequirement("CeramicPlate", amount: 40));
 
-            cs_shipyard.m_resources = shipyardReqs.Where(r => r != null).ToArray();
-            cs_shipyard.m_craftingStation = GetCraftingStation("piece_workbench");
-            cs_shipyard.m_comfort = 5;
-            cs_shipyard.m_comfortGroup = Piece.ComfortGroup.Chair;
+            cs_ship.m_resources = shipReqs.Where(r => r != null).ToArray();
+            cs_ship.m_craftingStation = GetCraftingStation("piece_workbench");
+            cs_ship.m_comfort = 5;
+            cs_ship.m_comfortGroup = Piece.ComfortGroup.Chair;
         }
 
-        public void createDrakkarRecipe(GameObject shipyard)
+        public void createDrakkarRecipe(GameObject ship)
         {
-            Piece cs_shipyard = shipyard != null ? shipyard.GetComponent<Piece>() : null;
-            if (cs_shipyard == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
+            Piece cs_ship = ship != null ? ship.GetComponent<Piece>() : null;
+            if (cs_ship == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
 
-            List<Piece.Requirement> shipyardReqs = new List<Piece.Requirement>
+            List<Piece.Requirement> shipReqs = new List<Piece.Requirement>
             {
                 GetRequirement("FineWood", amount: 45),
                 GetRequirement("IronNails", amount: 200),
@@ -450,18 +450,18 @@ namespace TortaVel
                 GetRequirement("JuteRed", amount: 4)
             };
 
-            cs_shipyard.m_resources = shipyardReqs.Where(r => r != null).ToArray();
-            cs_shipyard.m_craftingStation = GetCraftingStation("piece_workbench");
-            cs_shipyard.m_comfort = 4;
-            cs_shipyard.m_comfortGroup = Piece.ComfortGroup.Chair;
+            cs_ship.m_resources = shipReqs.Where(r => r != null).ToArray();
+            cs_ship.m_craftingStation = GetCraftingStation("piece_workbench");
+            cs_ship.m_comfort = 4;
+            cs_ship.m_comfortGroup = Piece.ComfortGroup.Chair;
         }
 
-        public void createSnekkeRecipe(GameObject shipyard)
+        public void createSnekkeRecipe(GameObject ship)
         {
-            Piece cs_shipyard = shipyard != null ? shipyard.GetComponent<Piece>() : null;
-            if (cs_shipyard == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
+            Piece cs_ship = ship != null ? ship.GetComponent<Piece>() : null;
+            if (cs_ship == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
 
-            List<Piece.Requirement> shipyardReqs = new List<Piece.Requirement>
+            List<Piece.Requirement> shipReqs = new List<Piece.Requirement>
             {
                 GetRequirement("FineWood", amount: 40),
                 GetRequirement("IronNails", amount: 100),
@@ -470,18 +470,18 @@ namespace TortaVel
                 GetRequirement("ElderBark", amount: 30)
             };
 
-            cs_shipyard.m_resources = shipyardReqs.Where(r => r != null).ToArray();
-            cs_shipyard.m_craftingStation = GetCraftingStation("piece_workbench");
-            cs_shipyard.m_comfort = 3;
-            cs_shipyard.m_comfortGroup = Piece.ComfortGroup.Chair;
+            cs_ship.m_resources = shipReqs.Where(r => r != null).ToArray();
+            cs_ship.m_craftingStation = GetCraftingStation("piece_workbench");
+            cs_ship.m_comfort = 3;
+            cs_ship.m_comfortGroup = Piece.ComfortGroup.Chair;
         }
 
-        public void createKarveRecipe(GameObject shipyard)
+        public void createKarveRecipe(GameObject ship)
         {
-            Piece cs_shipyard = shipyard != null ? shipyard.GetComponent<Piece>() : null;
-            if (cs_shipyard == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
+            Piece cs_ship = ship != null ? ship.GetComponent<Piece>() : null;
+            if (cs_ship == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
 
-            List<Piece.Requirement> shipyardReqs = new List<Piece.Requirement>
+            List<Piece.Requirement> shipReqs = new List<Piece.Requirement>
             {
                 GetRequirement("FineWood", amount: 30),
                 GetRequirement("BronzeNails", amount: 90),
@@ -490,18 +490,18 @@ namespace TortaVel
                 GetRequirement("CoalPaste", amount: 20)
             };
 
-            cs_shipyard.m_resources = shipyardReqs.Where(r => r != null).ToArray();
-            cs_shipyard.m_craftingStation = GetCraftingStation("piece_workbench");
-            cs_shipyard.m_comfort = 2;
-            cs_shipyard.m_comfortGroup = Piece.ComfortGroup.Chair;
+            cs_ship.m_resources = shipReqs.Where(r => r != null).ToArray();
+            cs_ship.m_craftingStation = GetCraftingStation("piece_workbench");
+            cs_ship.m_comfort = 2;
+            cs_ship.m_comfortGroup = Piece.ComfortGroup.Chair;
         }
 
-        public void createKnarrRecipe(GameObject shipyard)
+        public void createKnarrRecipe(GameObject ship)
         {
-            Piece cs_shipyard = shipyard != null ? shipyard.GetComponent<Piece>() : null;
-            if (cs_shipyard == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
+            Piece cs_ship = ship != null ? ship.GetComponent<Piece>() : null;
+            if (cs_ship == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
 
-            List<Piece.Requirement> shipyardReqs = new List<Piece.Requirement>
+            List<Piece.Requirement> shipReqs = new List<Piece.Requirement>
             {
                 GetRequirement("FineWood", amount: 35),
                 GetRequirement("BronzeNails", amount: 120),
@@ -510,18 +510,18 @@ namespace TortaVel
                 GetRequirement("CoalPaste", amount: 25)
             };
 
-            cs_shipyard.m_resources = shipyardReqs.Where(r => r != null).ToArray();
-            cs_shipyard.m_craftingStation = GetCraftingStation("piece_workbench");
-            cs_shipyard.m_comfort = 2;
-            cs_shipyard.m_comfortGroup = Piece.ComfortGroup.Chair;
+            cs_ship.m_resources = shipReqs.Where(r => r != null).ToArray();
+            cs_ship.m_craftingStation = GetCraftingStation("piece_workbench");
+            cs_ship.m_comfort = 2;
+            cs_ship.m_comfortGroup = Piece.ComfortGroup.Chair;
         }
 
-        public void createHolkRecipe(GameObject shipyard)
+        public void createHolkRecipe(GameObject ship)
         {
-            Piece cs_shipyard = shipyard != null ? shipyard.GetComponent<Piece>() : null;
-            if (cs_shipyard == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
+            Piece cs_ship = ship != null ? ship.GetComponent<Piece>() : null;
+            if (cs_ship == null) { Debug.LogWarning("[TortaVel] Cannot configure ship/build recipe because Piece is missing."); return; }
 
-            List<Piece.Requirement> shipyardReqs = new List<Piece.Requirement>
+            List<Piece.Requirement> shipReqs = new List<Piece.Requirement>
             {
                 GetRequirement("YggdrasilWood", amount: 50),
                 GetRequirement("IronNails", amount: 400),
@@ -530,10 +530,10 @@ namespace TortaVel
                 GetRequirement("Tar", amount: 20)
             };
 
-            cs_shipyard.m_resources = shipyardReqs.Where(r => r != null).ToArray();
-            cs_shipyard.m_craftingStation = GetCraftingStation("piece_workbench");
-            cs_shipyard.m_comfort = 5;
-            cs_shipyard.m_comfortGroup = Piece.ComfortGroup.Chair;
+            cs_ship.m_resources = shipReqs.Where(r => r != null).ToArray();
+            cs_ship.m_craftingStation = GetCraftingStation("piece_workbench");
+            cs_ship.m_comfort = 5;
+            cs_ship.m_comfortGroup = Piece.ComfortGroup.Chair;
         }
 
         /// <summary>

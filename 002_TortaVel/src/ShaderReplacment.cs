@@ -155,11 +155,11 @@ public static class ShaderReplacment
     {
         // For example "Brivovel/Standard Unlit" becomes "Custom/Standard Unlit", then
         // "Particles/Standard Unlit2" after CheckNaming.
-        string materialShaderName = CheckNaming(shaderName.Replace("Brivovel", "Custom"));
+        string targetShaderName = CheckNaming(shaderName.Replace("Brivovel", "Custom"));
 
-        if (!ShadersByName.TryGetValue(materialShaderName.Trim(), out Shader? loadedShader) || loadedShader == null)
+        if (!ShadersByName.TryGetValue(targetShaderName.Trim(), out Shader? loadedShader) || loadedShader == null)
         {
-            Debug.LogWarning($"[TortaVel] Shader not found {materialShaderName}");
+            Debug.LogWarning($"[TortaVel] Shader not found {targetShaderName}");
             return;
         }
 
