@@ -265,11 +265,11 @@ namespace TortaVel
             float acc = Mathf.Min(GetAccumulator() + (float)delta, 3600f);
             // Clamped to at least one second so a zero or negative m_secPerProduct cannot produce
             // a catch on every pass.
-            float every = Mathf.Max(1f, m_secPerProduct);
+            float secondsPerCatch = Mathf.Max(1f, m_secPerProduct);
             float bakeSeconds = GetBakeTimer();
 
             // Each pass spends one accumulated second, so a long gap is replayed second by second,
-            // capped at 3600 by the Min above; an hour offline yields at most 3600 / every catches
+            // capped at 3600 by the Min above; an hour offline yields at most 3600 / secondsPerCatch catches
             // (30 at the default 120).
             while (acc >= 1f)
             {
@@ -285,7 +285,7 @@ namespace TortaVel
                 }
 
                 bakeSeconds++;
-                if (bakeSeconds < every) continue;
+                if (bakeSeconds < secondsPerCatch) continue;
 
                 ItemConversion conv = GetItemConversion(bait);
                 // Bait with no conversion is dropped back into the world rather than blocking the
@@ -310,9 +310,9 @@ namespace TortaVel
                 Inventory containerInventory = m_container.GetInventory();
                 if (containerInventory == null || !(m_maxFish <= 0 || containerInventory.NrOfItemsIncludingStacks() < m_maxFish) || !containerInventory.CanAddItem(output.gameObject))
                 {
-                    // Holding the timer at every makes the catch retry on the next second once the
+                    // Holding the timer at secondsPerCatch makes the catch retry on the next second once the
                     // chest has room, instead of starting the wait over.
-                    bakeSeconds = every;
+                    bakeSeconds = secondsPerCatch;
                     acc = 0f;
                     break;
                 }
@@ -325,7 +325,7 @@ namespace TortaVel
                 // is kept and the attempt repeats later.
                 if (afterOutputStack != beforeOutputStack + 1)
                 {
-                    bakeSeconds = every;
+                    bakeSeconds = secondsPerCatch;
                     acc = 0f;
                     break;
                 }
@@ -356,13 +356,13 @@ namespace TortaVel
         {
             if (conversion == null) return null;
             List<ItemDrop> options = GetValidOptions(conversion);
-            bool needsBiome = CheckBiome(conversion.m_biome);
+            bool inBaitBiome = CheckBiome(conversion.m_biome);
             // In its own biome the bait gives its main fish on rolls 75..99 (25 of 100); other
             // rolls fall to the options list.
-            if (needsBiome && conversion.m_to != null && UnityEngine.Random.Range(0, 100) >= 75) return conversion.m_to;
+            if (inBaitBiome && conversion.m_to != null && UnityEngine.Random.Range(0, 100) >= 75) return conversion.m_to;
             // Outside its biome, rolls 0..10 (11 of 100) give the main fish of the first
             // conversion matching the net's biome.
-            if (!needsBiome && UnityEngine.Random.Range(0, 100) <= 10)
+            if (!inBaitBiome && UnityEngine.Random.Range(0, 100) <= 10)
             {
                 ItemConversion biomeConversion = GetItemConversionByBiome(GetBiome());
                 if (biomeConversion != null && biomeConversion.m_to != null) return biomeConversion.m_to;
@@ -460,15 +460,15 @@ namespace TortaVel
         /// </summary>
         private void RemoveOneBait()
         {
-            int queue = GetQueueSize();
-            if (queue <= 0) return;
-            for (int i = 0; i < queue - 1; i++)
+            int queueSize = GetQueueSize();
+            if (queueSize <= 0) return;
+            for (int i = 0; i < queueSize - 1; i++)
             {
                 string next = m_nview.GetZDO().GetString(QueuePrefix + (i + 1), "");
                 m_nview.GetZDO().Set(QueuePrefix + i, next);
             }
-            m_nview.GetZDO().Set(QueuePrefix + (queue - 1), string.Empty);
-            m_nview.GetZDO().Set(ZDOVars.s_queued, queue - 1);
+            m_nview.GetZDO().Set(QueuePrefix + (queueSize - 1), string.Empty);
+            m_nview.GetZDO().Set(ZDOVars.s_queued, queueSize - 1);
         }
 
         /// <summary>
@@ -477,10 +477,10 @@ namespace TortaVel
         /// </summary>
         private void MigrateLegacyQueue()
         {
-            int queue = GetQueueSize();
-            if (queue <= 0) return;
+            int queueSize = GetQueueSize();
+            if (queueSize <= 0) return;
             List<string> valid = new List<string>();
-            for (int i = 0; i < queue; i++)
+            for (int i = 0; i < queueSize; i++)
             {
                 string prefab = m_nview.GetZDO().GetString(QueuePrefix + i, "");
                 if (!string.IsNullOrEmpty(prefab) && IsItemAllowed(prefab) && valid.Count < m_maxOre) valid.Add(prefab);

@@ -276,11 +276,11 @@ namespace TortaVel
         public static void setupRavenGuide(GameObject target, List<GameObject> gameObjects)
         {
             if (target == null || gameObjects == null) return;
-            var transform = target.transform.Find("GuidePoint");
+            var targetGuideTransform = target.transform.Find("GuidePoint");
             GameObject workbench = gameObjects.Find(x => x != null && x.name == "piece_workbench");
-            var transform2 = workbench != null ? workbench.transform.Find("GuidePoint") : null;
-            GuidePoint guide = transform != null ? transform.GetComponent<GuidePoint>() : null;
-            GuidePoint source = transform2 != null ? transform2.GetComponent<GuidePoint>() : null;
+            var workbenchGuideTransform = workbench != null ? workbench.transform.Find("GuidePoint") : null;
+            GuidePoint guide = targetGuideTransform != null ? targetGuideTransform.GetComponent<GuidePoint>() : null;
+            GuidePoint source = workbenchGuideTransform != null ? workbenchGuideTransform.GetComponent<GuidePoint>() : null;
             // The raven prefab is copied from the vanilla workbench's GuidePoint. If either
             // GuidePoint or the source raven is missing, the target is left unchanged.
             if (guide == null || source == null || source.m_ravenPrefab == null) { Debug.LogWarning("[TortaVel] Raven guide could not be configured for " + target.name + "."); return; }
@@ -342,7 +342,7 @@ namespace TortaVel
             GameObject raft = scene.m_prefabs.Find(x => x != null && x.name == "Raft"); GameObject karve = scene.m_prefabs.Find(x => x != null && x.name == "Karve"); GameObject vikingShip = scene.m_prefabs.Find(x => x != null && x.name == "VikingShip"); GameObject ashlandsShip = scene.m_prefabs.Find(x => x != null && x.name == "VikingShip_Ashlands");
             ApplyConfiguredShipBaseStats(raft, "Raft"); ApplyConfiguredShipBaseStats(karve, "Karve"); ApplyConfiguredShipBaseStats(karr, "Knarr"); ApplyConfiguredShipBaseStats(snekke, "Snekke"); ApplyConfiguredShipBaseStats(vikingShip, "Drakkar"); ApplyConfiguredShipBaseStats(dvergercarve, "Holk"); ApplyConfiguredShipBaseStats(ashlandsShip, "AshlandsDrakkar");
             // Whether a raft can be removed with the hammer comes from the config at scene setup.
-            if (raft != null) { Piece component = raft.GetComponent<Piece>(); if (component != null) component.m_canBeRemoved = ModConfig.IsHammerShipRemovalAllowed(); objectRecipes.createRaftRecipe(raft); shipProcessor.addRaftExtensions(raftExtension, raft, scene); SetConfiguredContainerSize(raft, "Raft"); }
+            if (raft != null) { Piece raftPiece = raft.GetComponent<Piece>(); if (raftPiece != null) raftPiece.m_canBeRemoved = ModConfig.IsHammerShipRemovalAllowed(); objectRecipes.createRaftRecipe(raft); shipProcessor.addRaftExtensions(raftExtension, raft, scene); SetConfiguredContainerSize(raft, "Raft"); }
             if (karve != null) { objectRecipes.createKarveRecipe(karve); shipProcessor.addKarveExtensions(karveExtension, karve, scene, true); SetConfiguredContainerSize(karve, "Karve"); }
             if (vikingShip != null) { objectRecipes.createDrakkarRecipe(vikingShip); shipProcessor.addDrakkarExtensions(drakkarExtensions, vikingShip, scene, true); SetConfiguredContainerSize(vikingShip, "Drakkar"); }
             if (ashlandsShip != null) { objectRecipes.createAshlandsDrakkarRecipe(ashlandsShip); shipProcessor.addAshlandsDrakkarExtensions(ashlandsDrakkarExtensions, ashlandsShip, scene, true); SetConfiguredContainerSize(ashlandsShip, "AshlandsDrakkar"); }
@@ -588,8 +588,8 @@ namespace TortaVel
         private static PieceTable ResolveHammerPieceTable(List<GameObject> objectDbItems)
         {
             if (objectDbItems == null) return null;
-            GameObject item = objectDbItems.Find(x => x != null && x.name == "Hammer");
-            ItemDrop itemDrop = item != null ? item.GetComponent<ItemDrop>() : null;
+            GameObject hammer = objectDbItems.Find(x => x != null && x.name == "Hammer");
+            ItemDrop itemDrop = hammer != null ? hammer.GetComponent<ItemDrop>() : null;
             return itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null ? itemDrop.m_itemData.m_shared.m_buildPieces : null;
         }
         private static void AddRecipeToObjectDB(ObjectDB db, Recipe recipe)

@@ -57,9 +57,9 @@ namespace TortaVel
             this.ObjectDbItems = items;
             // The hammer is found by its exact prefab name. A null list gives a null result
             // through the null-conditional call.
-            GameObject gameObject = ObjectDbItems?.Find(x => x != null && x.name == "Hammer");
+            GameObject hammer = ObjectDbItems?.Find(x => x != null && x.name == "Hammer");
 
-            ItemDrop itemDrop = gameObject != null ? gameObject.GetComponent<ItemDrop>() : null;
+            ItemDrop itemDrop = hammer != null ? hammer.GetComponent<ItemDrop>() : null;
 
             PieceTable pt = itemDrop != null && itemDrop.m_itemData?.m_shared != null ? itemDrop.m_itemData.m_shared.m_buildPieces : null;
             // Only pieces with a CraftingStation component are kept, and null entries in m_pieces
@@ -453,7 +453,7 @@ namespace TortaVel
         /// Sets up the conversion
         /// BAIT -> FISHLOOT
         /// </summary>
-        private void setupFishtrapConversions(FishnetTrap FishnetTrap)
+        private void setupFishtrapConversions(FishnetTrap fishnetTrap)
         {
             // Builds the list again on every call and writes it both to the shared
             // Launch.fishConversions and to this trap. Both hold the same list instance.
@@ -469,7 +469,7 @@ namespace TortaVel
             // This is a static field, so every later trap and Configure call sees the last list
             // built here. If no bait or fish resolves, the list is empty.
             Launch.fishConversions = itemConversions;
-            FishnetTrap.m_conversion = itemConversions;
+            fishnetTrap.m_conversion = itemConversions;
         }
 
         /// <summary>

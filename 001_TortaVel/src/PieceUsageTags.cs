@@ -132,8 +132,8 @@ namespace TortaVel
             // The high 12 bits are kept as they are. The low 20 bits are replaced outright, not
             // merged, so any earlier low-bit tags are dropped. For example, current 0x00300010
             // with desired Building|Wall (20) gives 0x00300014.
-            int byteFlags = current & unchecked((int)0xFFF00000);
-            piece.m_usage = (Piece.UsageTagFlags)(byteFlags | (desiredVanillaMask & VanillaUsageMask));
+            int preservedHighBits = current & unchecked((int)0xFFF00000);
+            piece.m_usage = (Piece.UsageTagFlags)(preservedHighBits | (desiredVanillaMask & VanillaUsageMask));
         }
     }
 }

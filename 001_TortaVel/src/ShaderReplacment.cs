@@ -1426,15 +1426,15 @@ namespace TortaVel
                 compatibleCount++;
             }
 
-            foreach (string targetName in targetProperties.Keys)
+            foreach (string targetPropertyName in targetProperties.Keys)
             {
-                if (sourceSnapshot.Properties.ContainsKey(targetName))
+                if (sourceSnapshot.Properties.ContainsKey(targetPropertyName))
                     continue;
 
                 targetOnlyCount++;
                 if (debugTargetOnlyProperties && CanLogAnotherDifference(ref loggedDifferenceCount))
                 {
-                    Debug.Log("[TortaVel][ShaderFix] Target-only property for '" + pairSignature + "': '" + targetName + "'.");
+                    Debug.Log("[TortaVel][ShaderFix] Target-only property for '" + pairSignature + "': '" + targetPropertyName + "'.");
                 }
             }
 

@@ -14,30 +14,30 @@ public sealed class ShipProcessor
     public void setupShipyard(ZNetScene scene, GameObject prefab)
     {
         if (scene == null || prefab == null) return;
-        var sy = prefab.GetComponent<ShipyardStation>();
-        if (sy == null) sy = prefab.AddComponent<ShipyardStation>();
-        var siswitch = prefab.transform.Find("switch");
+        var station = prefab.GetComponent<ShipyardStation>();
+        if (station == null) station = prefab.AddComponent<ShipyardStation>();
+        var switchTransform = prefab.transform.Find("switch");
         var container = prefab.transform.Find("container");
         var leverAnim = prefab.transform.Find("Lever");
-        var areaMarkerPrefab = prefab.transform.Find("AreaMarker");
+        var areaMarker = prefab.transform.Find("AreaMarker");
         var inRange = prefab.transform.Find("InRangeIndicator");
-        sy.m_switch = siswitch != null ? siswitch.GetComponent<Switch>() : null;
-        sy.m_container = container != null ? container.GetComponent<Container>() : null;
-        sy.m_leverAnim = leverAnim != null ? leverAnim.GetComponent<Animator>() : null;
-        sy.m_areaMarker = areaMarkerPrefab != null ? areaMarkerPrefab.GetComponent<CircleProjector>() : null;
-        sy.m_inRangeEffect = inRange != null ? inRange.gameObject : null;
+        station.m_switch = switchTransform != null ? switchTransform.GetComponent<Switch>() : null;
+        station.m_container = container != null ? container.GetComponent<Container>() : null;
+        station.m_leverAnim = leverAnim != null ? leverAnim.GetComponent<Animator>() : null;
+        station.m_areaMarker = areaMarker != null ? areaMarker.GetComponent<CircleProjector>() : null;
+        station.m_inRangeEffect = inRange != null ? inRange.gameObject : null;
         // Equal min and max give a fixed 3 second effect delay.
-        sy.m_effectDelayMin = 3f;
-        sy.m_effectDelayMax = 3f;
+        station.m_effectDelayMin = 3f;
+        station.m_effectDelayMax = 3f;
         // The station shares this list instance, so later changes to the list are visible to the
         // station.
-        sy.m_conversions = list ?? new List<ShipExtension>();
-        if (sy.m_switch != null) { sy.m_switch.m_name = "Upgrade Ship"; sy.m_switch.m_hoverText = "Upgrade Ship"; }
+        station.m_conversions = list ?? new List<ShipExtension>();
+        if (station.m_switch != null) { station.m_switch.m_name = "Upgrade Ship"; station.m_switch.m_hoverText = "Upgrade Ship"; }
         var privateArea = GetPrivateArea(scene);
         // The connect effect is borrowed from the guard stone prefab; it is left unset when that
         // prefab is not in the scene.
-        if (privateArea != null) sy.m_connectEffect = privateArea.m_connectEffect;
-        if (sy.m_switch == null || sy.m_container == null)
+        if (privateArea != null) station.m_connectEffect = privateArea.m_connectEffect;
+        if (station.m_switch == null || station.m_container == null)
             Debug.LogWarning("[TortaVel] ShipyardStation prefab is missing switch/container references.");
     }
 
@@ -49,14 +49,14 @@ public sealed class ShipProcessor
         setPosition(extensions, ship);
         extensions.SetActive(true);
         var chestTransform = extensions.transform.Find("piece_chest");
-        var craft = chestTransform != null ? chestTransform.GetComponent<Container>() : null;
-        if (craft != null)
+        var chest = chestTransform != null ? chestTransform.GetComponent<Container>() : null;
+        if (chest != null)
         {
             // Points the chest at the ship's network view as its root object.
-            craft.m_rootObjectOverride = ship.GetComponent<ZNetView>();
+            chest.m_rootObjectOverride = ship.GetComponent<ZNetView>();
             var cargoPrefab = FindPrefab(scene, "CargoCrate");
             if (cargoPrefab != null)
-                craft.m_destroyedLootPrefab = cargoPrefab;
+                chest.m_destroyedLootPrefab = cargoPrefab;
         }
     }
 
@@ -121,8 +121,8 @@ public sealed class ShipProcessor
     {
         if (extensions == null || ship == null) return;
         setPosition(extensions, ship);
-        var sship = ship.GetComponent<Ship>();
-        if (sship == null) return;
+        var shipComponent = ship.GetComponent<Ship>();
+        if (shipComponent == null) return;
         var manager = ship.GetComponent<ShipExtensionManager>();
         if (manager == null) manager = ship.AddComponent<ShipExtensionManager>();
         var visual = ship.transform.Find("ship/visual");
@@ -140,7 +140,7 @@ public sealed class ShipProcessor
         manager.ram = ChildObject(extensions, "BatteringRam");
         manager.armor = ChildObject(extensions, "carapacehull");
         manager.nameplate = ChildObject(extensions, "shipplate");
-        manager.sail = FindSail(sship, visual);
+        manager.sail = FindSail(shipComponent, visual);
         manager.textures = texturesDrakkar ?? new List<Texture>();
         // With resetBaseState set, every optional part starts hidden. Roof is left out of this
         // list.
@@ -170,8 +170,8 @@ public sealed class ShipProcessor
     {
         if (extensions == null || ship == null) return null;
         setPosition(extensions, ship);
-        var sship = ship.GetComponent<Ship>();
-        if (sship == null) return null;
+        var shipComponent = ship.GetComponent<Ship>();
+        if (shipComponent == null) return null;
         var manager = ship.GetComponent<ShipExtensionManager>();
         if (manager == null) manager = ship.AddComponent<ShipExtensionManager>();
         manager.lights = ChildObject(extensions, "Lamps");
@@ -180,7 +180,7 @@ public sealed class ShipProcessor
         manager.shields = ChildObject(extensions, "shieldset");
         manager.armor = ChildObject(extensions, "carapacehull");
         manager.nameplate = ChildObject(extensions, "shipplate");
-        manager.sail = FindSail(sship, ship.transform.Find("ship/visual"));
+        manager.sail = FindSail(shipComponent, ship.transform.Find("ship/visual"));
         manager.textures = texturesDrakkar ?? new List<Texture>();
         // Lamps, anchor, oars, shields, armour and plate start hidden so only purchased upgrades
         // appear.

@@ -86,13 +86,13 @@ namespace TortaVel {
 
             // sail_full paths are the last resort and return only a renderer on that exact object,
             // or null.
-            var fallbackName = FindTransformByPathIgnoreCase(shipObject.transform, "ship/visual/Mast/Sail/sail_full");
-            if (fallbackName == null)
+            var sailFull = FindTransformByPathIgnoreCase(shipObject.transform, "ship/visual/Mast/Sail/sail_full");
+            if (sailFull == null)
             {
-                fallbackName = FindTransformByPathIgnoreCase(shipObject.transform, "ship/mast/mast/Sail/sail_full");
+                sailFull = FindTransformByPathIgnoreCase(shipObject.transform, "ship/mast/mast/Sail/sail_full");
             }
 
-            return fallbackName != null ? fallbackName.GetComponent<SkinnedMeshRenderer>() : null;
+            return sailFull != null ? sailFull.GetComponent<SkinnedMeshRenderer>() : null;
         }
 
         /// <summary>

@@ -720,7 +720,7 @@ namespace TortaVel
 
             return total;
         }
-        private void RPC_ShipyardRespons(long sender, int r)
+        private void RPC_ShipyardRespons(long sender, int code)
         {
             // Without a local player there is nobody to show the message to.
             if (!Player.m_localPlayer)
@@ -729,7 +729,7 @@ namespace TortaVel
             string text;
             // These codes are shared with RPC_RequestShipyardLaunch and CollectToBuild, so senders
             // and this table must change together.
-            switch (r)
+            switch (code)
             {
             case 1:
                 text = "Upgrade Added";
